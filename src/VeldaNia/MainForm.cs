@@ -122,6 +122,7 @@ namespace VisualRenvorio
             this.Text = "CanRiScreen";
             this.MouseDown += new System.Windows.Forms.MouseEventHandler(this.MainForm_MouseDown);
             this.Load += new System.EventHandler(this.MainForm_Load);
+            this.Closed += new System.EventHandler(this.MainForm_Closed);
             this.Paint += new System.Windows.Forms.PaintEventHandler(this.MainForm_Paint_1);
 
         }
@@ -157,8 +158,8 @@ namespace VisualRenvorio
             AddField(dt, "Idx", typeof(int));
             AddField(dt, "State", typeof(int));
             AddField(dt, "Shape", typeof(int));
-            AddField(dt, "PenColor", typeof(Color));
-            AddField(dt, "BrushColor", typeof(Color));
+            AddField(dt, "PenColor", typeof(string));
+            AddField(dt, "BrushColor", typeof(string));
             AddField(dt, "X1", typeof(string));
             AddField(dt, "Y1", typeof(string));
             AddField(dt, "X2", typeof(string));

@@ -268,6 +268,24 @@ namespace VisualRenvorio
 			return StackItems[0];
 		}
 		
+		private void Stack(TStackType AType, int Value)
+		{
+			if (AType == TStackType.stOperator)
+				StackItems[++StackPW] = Value;
+			else if (StackPW == 0)
+				StackItems[0] = Value;
+			else
+			{
+				switch ((char)StackItems[StackPW--])
+				{
+					case '*': StackItems[0] *= Value; break;
+					case '/': StackItems[0] /= Value; break;
+					case '+': StackItems[0] += Value; break;
+					case '-': StackItems[0] -= Value; break;
+				}
+			}
+		}
+		
 		public void LoadBmp(string bmpName, int ibmp, int State)
 		{
 			System.Drawing.Bitmap bmp;
