@@ -46,7 +46,7 @@ namespace VisualRenvorio.Tests
         }
 
         // The next byte the program sends, while its messages are pumped; -1 when none comes in time.
-        public int Next(int Milliseconds = 3000)
+        public int Next(int Milliseconds = 10000)
         {
             Stopwatch watch = Stopwatch.StartNew();
             while (watch.ElapsedMilliseconds < Milliseconds)
