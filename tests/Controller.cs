@@ -9,7 +9,8 @@ using System.Windows.Forms;
 namespace VisualRenvorio.Tests
 {
     // The controller's end of a raw pseudo-terminal; the port setting COM1 points the program at the other end.
-    class Controller : IDisposable
+    // It stays open: its reading thread would take the bytes of a later line that reused its handle.
+    class Controller
     {
         [DllImport("libc")] static extern int grantpt(int fd);
         [DllImport("libc")] static extern int unlockpt(int fd);
@@ -27,7 +28,7 @@ namespace VisualRenvorio.Tests
             string path = Marshal.PtrToStringAnsi(ptsname(fd));
             Process.Start("stty", "-F " + path + " raw -echo").WaitForExit();
             Environment.SetEnvironmentVariable("COM1", path);
-            Held = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite, 1); // the line stays up between tests
+            Held = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite, 1); // without an open end, reading this one fails
             Thread reader = new Thread(Read);
             reader.IsBackground = true;
             reader.Start();
@@ -42,7 +43,6 @@ namespace VisualRenvorio.Tests
                 while ((n = Line.Read(buffer, 0, buffer.Length)) > 0) lock (Sent) for (int i = 0; i < n; i++) Sent.Enqueue(buffer[i]);
             }
             catch (IOException) { }
-            catch (ObjectDisposedException) { }
         }
 
         // The next byte the program sends, while its messages are pumped; -1 when none comes in time.
@@ -73,12 +73,6 @@ namespace VisualRenvorio.Tests
             for (int i = 0; i < Bytes.Length; i += 2) frame[Bytes[i]] = (byte)Bytes[i + 1];
             for (int i = 0; i < 47; i++) frame[47] += frame[i];
             return frame;
-        }
-
-        public void Dispose()
-        {
-            Held.Dispose();
-            Line.Dispose();
         }
     }
 }

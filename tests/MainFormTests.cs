@@ -30,7 +30,6 @@ namespace VisualRenvorio.Tests
         {
             Field<Timer>("timer1").Dispose();
             Form.Dispose();
-            Controller.Dispose();
         }
 
         T Field<T>(string Name)
