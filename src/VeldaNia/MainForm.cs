@@ -317,11 +317,9 @@ namespace VisualRenvorio
         private void DataReceived()
         {
             int n = SerialPort.InBufferCount;
-            byte[] xyz = new byte[SerialPort.InBufferCount];
-
-            xyz = SerialPort.InputArray();
+            byte[] Received = SerialPort.InputArray();
             
-            for (int i = 0; i < n; i++) if (Index < myBuffer.Length) myBuffer[Index++] = xyz[i];
+            for (int i = 0; i < n; i++) if (Index < myBuffer.Length) myBuffer[Index++] = Received[i];
             TimeOut = 5;
         }
 

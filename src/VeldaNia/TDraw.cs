@@ -135,9 +135,7 @@ namespace VisualRenvorio
             dsIO = AdsIO;
            
             Buffer = new byte[48];
-            int tt;
-
-            for (tt = 0; tt < Buffer.Length; tt++) Buffer[tt] = 0x00;
+            for (int i = 0; i < Buffer.Length; i++) Buffer[i] = 0x00;
             Buffer[Buffer.Length-1] = 0xFF;
             
             PageIndex = 0;
