@@ -48,10 +48,6 @@ namespace VisualRenvorio
 		
 		private int[] StackItems = new int[10];
 		private int StackPW;
-		private byte[] myBuffer;
-		private int Index;
-		private bool Start;
-		private int TimeOut;
 		private string CurrentFolder;
 		private System.Drawing.Bitmap[] ImgActive;
 		private System.Drawing.Bitmap[] ImgInactive;
