@@ -184,7 +184,6 @@ namespace VisualRenvorio
             System.Data.DataRow dr = null;
             int level = 0;
             string Field = "";
-            string Name = "";
 
             while (xml.Read())
             {
@@ -193,7 +192,6 @@ namespace VisualRenvorio
                     case XmlNodeType.Element: level++; 
                         if (level == 2)
                         {
-                            if (Name != xml.Name) Name = xml.Name;
                             dt = ds.Tables[xml.Name];
                             dr = dt.NewRow();
                         }

@@ -25,7 +25,6 @@ namespace VisualRenvorio
 			FCaption = Caption;
 			FBevelInner = BevelInner;
 			FBevelOuter = BevelOuter;
-			FCaption = Caption;
 			FColor = AColor;
 		}
 		
